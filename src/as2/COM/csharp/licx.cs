@@ -1,0 +1,4 @@
+internal static class licx
+{
+	internal const string RuntimeLicense = "RUNTIME_LICENSE_PLACEHOLDER";
+}
