@@ -281,14 +281,14 @@ public class AS2Receiver
 	{
 		lock(locker())
 		{
-			return (index >= 1 && index <= m_receiver.Attachments.Count)? m_receiver.Attachments[index].Filename : "";
+			return (index >= 1 && index <= m_receiver.Attachments.Count)? m_receiver.Attachments[index - 1].Filename : "";
 		}
 	}
 	public string AttachmentType(int index)
 	{
 		lock(locker())
 		{
-			return (index >= 1 && index <= m_receiver.Attachments.Count)? m_receiver.Attachments[index].ContentType : "";
+			return (index >= 1 && index <= m_receiver.Attachments.Count)? m_receiver.Attachments[index - 1].ContentType : "";
 		}
 	}
 	public void ParseRequest()
